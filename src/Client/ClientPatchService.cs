@@ -1,0 +1,8 @@
+using Telbenix.Core;
+
+namespace Telbenix.Client
+{
+    public sealed class ClientPatchService : PatchServiceBase
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Telbenix.Core
+{
+    /// <summary>
+    /// Adds no members. It behaves exactly like ServiceBase.
+    /// </summary>
+    public abstract class LogServiceBase : ServiceBase { }
+}

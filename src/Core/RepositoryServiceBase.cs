@@ -1,0 +1,6 @@
+namespace Telbenix.Core
+{
+    public abstract class RepositoryServiceBase : ServiceBase
+    {
+    }
+}

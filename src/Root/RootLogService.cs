@@ -1,0 +1,11 @@
+using Telbenix.Core;
+
+namespace Telbenix.Root
+{
+    /// <summary>
+    /// ログサービス(Root.Messaging)
+    /// </summary>
+    public sealed class RootLogService : LogServiceBase
+    {
+    }
+}
