@@ -12,8 +12,6 @@ using Telbenix.Core;
 using Telbenix.Root;
 using Telbenix.Utility;
 using UnityEngine;
-using UnityEngine.Localization;
-using UnityEngine.Localization.Tables;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Networking;
 using UnityEngine.UI;
@@ -63,10 +61,10 @@ namespace Telbenix.Client
             // check.
             try
             {
-                // The class code is sent as the authenticationCode field in a JSON POST body.
+                // The class code is sent as the class_code field in a JSON POST body.
                 var input = new
                 {
-                    authenticationCode = classCode
+                    class_code = classCode
                 };
                 var inputJsonString = JsonConvert.SerializeObject(input);
                 var inputBytes = Encoding.UTF8.GetBytes(inputJsonString);

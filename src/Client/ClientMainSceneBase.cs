@@ -146,6 +146,16 @@ namespace Telbenix.Client
 
         #region SceneBase
 
+        protected override void OnInitialized()
+        {
+            base.OnInitialized();
+
+            // Sub scene info is handed to the sub scenes through ClientSubSceneDataInstaller, so it
+            // runs for as long as this scene does and stops last on dispose.
+            ClientSubSceneDataInstaller.Start();
+            AddToLastDisposable(Disposable.Create(ClientSubSceneDataInstaller.Stop));
+        }
+
         protected override void OnStarted()
         {
             base.OnStarted();

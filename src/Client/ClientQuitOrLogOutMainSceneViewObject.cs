@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Animancer;
 using Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Linq;
 using R3;
 using Sirenix.OdinInspector;
 using Sirenix.Serialization;

@@ -62,9 +62,10 @@ namespace Telbenix.Client
         {
             try
             {
+                // sending-json: { "class_code" : "input_value" }
                 var requestData = new
                 {
-                    classCode,
+                    class_code = classCode,
                 };
 
                 var json_str = JsonConvert.SerializeObject(requestData);

@@ -374,7 +374,7 @@ namespace Telbenix.Client
             // The callback only fills the panel; nothing is saved until the online Save button is
             // pressed.
             _clientRegisterClassCodeVRViewerWorkSubSceneViewObject.Show((result, serverIp, serverPort, classCode) => {
-                if (result == ClientRegisterClassCodeVRViewerWorkSubSceneViewObject.Result.APPLY)
+                if (result == ClientRegisterClassCodeVRViewerWorkSubSceneViewObject.Result.REGISTERED)
                 {
                     _onlinePanel.serverIpText.text = serverIp;
                     _onlinePanel.serverPortText.text = serverPort.ToString();

@@ -42,7 +42,7 @@ namespace Telbenix.Client
             _clientServerOptionVRViewerWorkSubSceneViewObject;
         [Inject] private readonly ClientQuitMainSceneViewObject _clientQuitMainSceneViewObject;
 
-        private static readonly string VERSION_CHECK_URL = "https://patch-storage.example/cl_mirror_vr_patcher/vr_viewer_config.json";
+        private static string VERSION_CHECK_URL => Environment.GetEnvironmentVariable("VERSION_CHECK_URL") ?? "https://patch-storage.example/cl_mirror_vr_patcher/vr_viewer_config.json";
         private static readonly string PATCHER = "../cl_mirror_vr_patcher.exe";
 
         /// <summary>

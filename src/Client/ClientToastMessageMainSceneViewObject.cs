@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Animancer;
 using Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Linq;
 using R3;
 using Sirenix.OdinInspector;
 using Sirenix.Serialization;
@@ -32,7 +31,7 @@ namespace Telbenix.Client
         /// <param name="message"></param>
         /// <param name="duration"></param>
         /// <param name="cancellationToken"></param>
-        public async UniTask ShowAndAutoHide(string message, float duration,
+        public async UniTask ShowAndAutoHide(string message, float duration = 2f,
             CancellationToken cancellationToken = default)
         {
             // A new toast cancels the one in progress, so only the latest message controls the

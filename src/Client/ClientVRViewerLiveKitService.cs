@@ -372,7 +372,7 @@ namespace Telbenix.Client
 
         private void SortRemoteUsers()
         {
-            if (_rootSavedDataRepository.GetSavedData().displayInfo.sortingType == SortingType.OLDEST)
+            if (_rootSavedDataRepository.GetSavedData().displayInfo.sortingType == SortingType.IN_ENTRANCE_ORDER)
             {
                 _remoteUsers.Sort(Comparer<RemoteUser>.Create((_remoteUser1, _remoteUser2) => _remoteUser1._joinedAt.CompareTo(_remoteUser2._joinedAt)));               
             }

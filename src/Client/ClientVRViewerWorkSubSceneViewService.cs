@@ -1,6 +1,5 @@
 using Animancer;
 using Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Linq;
 using R3;
 using Sirenix.OdinInspector;
 using Sirenix.Serialization;

@@ -19,8 +19,9 @@ using UnityEngine.EventSystems;
 namespace Telbenix.Client
 {
     /// <summary>
-    /// One tile in the multi-view grid, bound to a remote user by id; a single click toggles
-    /// selection, a double click raises OnDoubleClicked.
+    /// One tile in the multi-view grid or the single-view list, bound to a remote user by id; a
+    /// single click toggles selection and raises OnSelectionChanged, a double click raises
+    /// OnDoubleClicked.
     /// </summary>
     public sealed class MultiViewUserItem : SerializedMonoBehaviour, IPointerDownHandler
     {
@@ -117,7 +118,15 @@ namespace Telbenix.Client
             Selected = !Selected;
 
             _voiceShowTime = MAX_VOICE_SHOW_TIME;
+
+            // Reported after the toggle, so listeners read the new state.
+            OnSelectionChanged?.Invoke(this, Selected);
         }
+
+        /// <summary>
+        /// Raised by a single click with the tile and its new selected state.
+        /// </summary>
+        public System.Action<MultiViewUserItem, bool> OnSelectionChanged;
 
         public System.Action<MultiViewUserItem> OnDoubleClicked;
 

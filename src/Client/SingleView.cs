@@ -1,6 +1,5 @@
 using LiveKit;
 using LiveKit.Proto;
-using MessagePack.Unity.Extension;
 using R3;
 using Sirenix.OdinInspector;
 using Sirenix.Serialization;

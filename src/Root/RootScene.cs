@@ -151,6 +151,19 @@ namespace Telbenix.Root
         #region LifecycleMethod
 
         /// <summary>
+        /// シーン初期化時コールバック
+        /// </summary>
+        protected override void OnInitialized()
+        {
+            base.OnInitialized();
+
+            // Started before any scene loads, so every loaded scene's scope finds the parent
+            // registered for it; stopped last when this scene is disposed.
+            SceneScopeHierarchyManager.Start();
+            AddToLastDisposable(Disposable.Create(SceneScopeHierarchyManager.Stop));
+        }
+
+        /// <summary>
         /// シーン開始時コールバック
         /// </summary>
         protected override void OnStarted()

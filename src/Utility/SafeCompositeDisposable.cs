@@ -222,7 +222,7 @@ namespace Telbenix.Utility
             }
             finally
             {
-                System.MemoryExtensions.Clear(disposables.AsSpan());
+                disposables.AsSpan().Clear();
             }
         }
     }

@@ -1,0 +1,38 @@
+// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent with runtime listeners. Listeners are
+// compared by delegate equality, so RemoveListener with a new delegate for the same method removes it.
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public class UnityEvent
+    {
+        [System.NonSerialized] readonly List<UnityAction> _listeners = new();
+
+        public void AddListener(UnityAction call) => _listeners.Add(call);
+        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
+        public void RemoveAllListeners() => _listeners.Clear();
+
+        public void Invoke()
+        {
+            foreach (var listener in _listeners.ToArray()) listener();
+        }
+    }
+
+    public class UnityEvent<T0>
+    {
+        [System.NonSerialized] readonly List<UnityAction<T0>> _listeners = new();
+
+        public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
+        public void RemoveAllListeners() => _listeners.Clear();
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (var listener in _listeners.ToArray()) listener(arg0);
+        }
+    }
+}
