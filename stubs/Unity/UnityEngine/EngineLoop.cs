@@ -242,7 +242,7 @@ namespace UnityEngine
         {
             if (mb._isDestroyed || mb.gameObject == null) return;
             var go = mb.gameObject;
-            bool active = go.activeInHierarchy && SceneIsLoaded(go.scene.handle);
+            bool active = go.activeInHierarchy;
             if (active && !mb._awoken)
             {
                 mb._awoken = true;

@@ -39,7 +39,9 @@ namespace UnityEngine
         public Transform transform => _transform;
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => !_isDestroyed && _activeSelf && (_transform._parent == null || _transform._parent.gameObject.activeInHierarchy);
+        /// <summary>Objects of a scene still loading (not yet activated) are not in the hierarchy yet.</summary>
+        public bool activeInHierarchy => !_isDestroyed && _activeSelf &&
+                                         (_transform._parent == null ? EngineLoop.SceneIsLoaded(_scene.handle) : _transform._parent.gameObject.activeInHierarchy);
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Scene scene => _transform._parent == null ? _scene : _transform.root.gameObject._scene;

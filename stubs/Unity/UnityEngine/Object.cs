@@ -64,7 +64,8 @@ namespace UnityEngine
             var scene = parent != null ? parent.gameObject.scene : SceneManagement.SceneManager.GetActiveScene();
             var root = CloneObjects(original, parent, scene, map);
             root.name = original.name + "(Clone)";
-            foreach (var (from, to) in map)
+            // copying fields adds the plain objects they hold to the map, so walk a snapshot
+            foreach (var (from, to) in map.ToArray())
             {
                 if (from is Component source && to is Component target && source is not Transform)
                 {
