@@ -95,7 +95,7 @@ namespace Player
         public static GameObject Find(string path)
         {
             var names = path.Split('/');
-            foreach (var start in EngineLoop.AllObjects.Where(o => o.activeInHierarchy && Matches(o, names[0])).ToArray())
+            foreach (var start in EngineLoop.AllObjects.Where(o => Visible(o) && Matches(o, names[0])).ToArray())
             {
                 var current = start;
                 foreach (var name in names.Skip(1))
@@ -111,7 +111,17 @@ namespace Player
         static bool Matches(GameObject go, string name) => Name(go) == name;
 
         static IEnumerable<GameObject> Children(GameObject go) =>
-            go.transform.Cast<Transform>().Select(t => t.gameObject).Where(g => g.activeSelf);
+            go.transform.Cast<Transform>().Select(t => t.gameObject).Where(g => g.activeSelf && !(g.GetComponent<CanvasGroup>()?.alpha <= 0f));
+
+        /// <summary>Active, and not faded out by its own or a parent's CanvasGroup.</summary>
+        static bool Visible(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                if (t.GetComponent<CanvasGroup>()?.alpha <= 0f) return false;
+            }
+            return go.activeInHierarchy;
+        }
 
         /// <summary>An object's name, with "#N" when active siblings share it.</summary>
         static string Name(GameObject go)
@@ -126,17 +136,21 @@ namespace Player
 
         #region Screen
 
-        /// <summary>Every visible view and what it shows, by path from the view.</summary>
+        /// <summary>Every visible view and what it shows, by path from the view, then the audio sources.</summary>
         public static string Screen()
         {
             var lines = new List<string>();
-            var views = EngineLoop.AllObjects.Where(o => o.activeInHierarchy && o.GetComponent<ViewObjectBase>() != null
+            var views = EngineLoop.AllObjects.Where(o => Visible(o) && o.GetComponent<ViewObjectBase>() != null
                                                          && !Ancestors(o).Any(a => a.GetComponent<ViewObjectBase>() != null));
             foreach (var view in views)
             {
                 lines.Add($"[{view.name}]");
                 Describe(view, view.name, lines);
             }
+            // What is heard: every playing audio source, wherever it sits.
+            var sources = EngineLoop.AllObjects.Where(o => o.activeInHierarchy && o.GetComponent<AudioSource>() != null).ToList();
+            if (sources.Count > 0) lines.Add("[Audio]");
+            lines.AddRange(sources.Select(o => $"  {o.name}: {(o.GetComponent<AudioSource>().mute ? "audio (muted)" : "audio")}"));
             return string.Join(Environment.NewLine, lines) + Environment.NewLine;
         }
 
@@ -160,9 +174,13 @@ namespace Player
             {
                 shown.Add($"image {texture.width}x{texture.height} uv ({raw.uvRect.x:0.##}, {raw.uvRect.y:0.##}, {raw.uvRect.width:0.##}, {raw.uvRect.height:0.##})");
             }
-            if (go.GetComponent<AspectRatioFitter>() is { } fitter) shown.Add($"aspect {fitter.aspectRatio:0.###}");
+            else if (go.GetComponent<Image>() != null) shown.Add("image");
+            if (go.GetComponent<AspectRatioFitter>() is { } fitter) shown.Add($"aspect {fitter.aspectRatio:0.###} {fitter.aspectMode}");
+            if (go.GetComponent<IDragHandler>() != null && go.transform is RectTransform { parent: RectTransform area } handle)
+            {
+                shown.Add($"divider at {handle.anchoredPosition.x:0} of {area.sizeDelta.x:0} ({handle.anchoredPosition.x / area.sizeDelta.x:0%})");
+            }
             if (go.GetComponent<GridLayoutGroup>() is { } grid) shown.Add($"grid {grid.constraintCount} columns, cell {grid.cellSize.x:0}x{grid.cellSize.y:0}");
-            if (go.GetComponent<AudioSource>() is { } audio) shown.Add(audio.mute ? "audio (muted)" : "audio");
             if (shown.Count > 0) lines.Add($"  {path}: {string.Join(", ", shown)}");
             foreach (var child in Children(go)) Describe(child, $"{path}/{Name(child)}", lines);
         }

@@ -160,11 +160,9 @@ namespace VRViewer.Tests
         {
             run.UntilShown(TITLE);
             run.Do("click Title/OptionBtn");
-            if (!alreadyOffline)
-            {
-                run.UntilShown("ServerOption/OnlineBtn");
-                run.Do("click ServerOption/OnlineBtn");
-            }
+            // Lets the dialog finish showing, as a person waits for it to appear.
+            run.Frames(0.5f);
+            if (!alreadyOffline) run.Do("click ServerOption/OnlineBtn");
             run.UntilShown($"{OFFLINE}/SaveBtn");
         }
 
