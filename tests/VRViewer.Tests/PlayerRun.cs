@@ -55,11 +55,14 @@ namespace VRViewer.Tests
 
         public void UntilShown(string text, float seconds = 10f) => Until(() => Screen.Contains(text), seconds, text);
 
-        /// <summary>A frame, with a moment of real time for answers arriving on other threads.</summary>
+        /// <summary>
+        /// A frame, then half a frame of real time: answers from servers on other threads arrive in time as they
+        /// would against the engine's own timeouts, at twice the player's speed.
+        /// </summary>
         static void Frame()
         {
             EngineLoop.RunFrame(FRAME);
-            Thread.Sleep(1);
+            Thread.Sleep(TimeSpan.FromSeconds(FRAME / 2));
         }
 
         public void Dispose()

@@ -28,7 +28,8 @@ namespace UnityEngine
     {
         [SerializeField] Shader _shader;
         [SerializeField] Dictionary<int, object> _properties = new();
-        [SerializeField] HashSet<string> _keywords = new();
+        // a list, so Instantiate's copy of serialized fields carries the keywords over
+        [SerializeField] List<string> _keywords = new();
 
         public Material(Shader shader)
         {
@@ -39,7 +40,7 @@ namespace UnityEngine
         public Material(Material source) : this(source.shader)
         {
             _properties = new Dictionary<int, object>(source._properties);
-            _keywords = new HashSet<string>(source._keywords);
+            _keywords = new List<string>(source._keywords);
         }
 
         Material() { }
@@ -52,7 +53,11 @@ namespace UnityEngine
         public Color GetColor(int nameID) => _properties.TryGetValue(nameID, out var v) ? (Color)v : default;
         public void SetVector(int nameID, Vector4 value) => _properties[nameID] = value;
         public Vector4 GetVector(int nameID) => _properties.TryGetValue(nameID, out var v) ? (Vector4)v : default;
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
+        public void EnableKeyword(string keyword)
+        {
+            if (!_keywords.Contains(keyword)) _keywords.Add(keyword);
+        }
+
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
