@@ -13,8 +13,8 @@ using Xunit;
 namespace VRViewer.Tests
 {
     /// <summary>
-    /// The backend stand-in on a free loopback port: the class code lookup the three callers make, and the files
-    /// the patch storage serves.
+    /// The backend stand-in on a free loopback port: a lookup without <c>class_code</c> (the names the lobby and the
+    /// registration once sent) is refused. The answered lookups and files are in BackendFlowTests.
     /// </summary>
     public sealed class BackendStubTests : IDisposable
     {
@@ -24,7 +24,6 @@ namespace VRViewer.Tests
 
         public BackendStubTests()
         {
-            File.WriteAllText(Path.Combine(_folder, "vr_viewer_config.json"), "{\"versions\":[]}");
             _server = new BackendServer(0, new Dictionary<string, (string host, int port)> { ["ABC123"] = ("127.0.0.1", 7880) }, _folder, TextWriter.Null);
             _server.Start();
         }
@@ -44,27 +43,6 @@ namespace VRViewer.Tests
             return JsonConvert.DeserializeObject<Response_GetAppAccessInfo>(await response.Content.ReadAsStringAsync());
         }
 
-        [Fact]
-        public async Task KnownClassCodeAnswersItsMediaServer()
-        {
-            var response = await Lookup("{\"class_code\":\"ABC123\"}");
-
-            Assert.Equal(200, response.return_code);
-            Assert.Equal(1, response.data.result_code);
-            Assert.Equal("127.0.0.1", response.data.access_host);
-            Assert.Equal(7880, response.data.access_port);
-        }
-
-        [Fact]
-        public async Task UnknownClassCodeAnswersResultTwoWithAMessage()
-        {
-            var response = await Lookup("{\"class_code\":\"ZZZ999\"}");
-
-            Assert.Equal(200, response.return_code);
-            Assert.Equal(2, response.data.result_code);
-            Assert.NotEmpty(response.data.result_message);
-        }
-
         [Theory]
         [InlineData("{}")]
         [InlineData("{\"classCode\":\"ABC123\"}")]
@@ -73,15 +51,6 @@ namespace VRViewer.Tests
             var response = await Lookup(body);
 
             Assert.NotEqual(200, response.return_code);
-        }
-
-        [Fact]
-        public async Task GetServesFilesFromTheFolderAnd404OtherPaths()
-        {
-            Assert.Equal("{\"versions\":[]}", await _client.GetStringAsync(new Uri(_server.BaseAddress, "vr_viewer_config.json")));
-
-            using var missing = await _client.GetAsync(new Uri(_server.BaseAddress, "missing.json"));
-            Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
         }
     }
 }

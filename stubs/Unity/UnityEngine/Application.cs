@@ -35,7 +35,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static int frameCount { get; private set; }
@@ -43,7 +42,6 @@ namespace UnityEngine
 
         internal static void Advance(float delta)
         {
-            unscaledDeltaTime = delta;
             deltaTime = delta * timeScale;
             unscaledTime += delta;
             time += deltaTime;
@@ -52,7 +50,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            deltaTime = unscaledDeltaTime = time = unscaledTime = 0f;
+            deltaTime = time = unscaledTime = 0f;
             frameCount = 0;
             timeScale = 1f;
         }
@@ -95,7 +93,6 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
 
         public event Action<AsyncOperation> completed
         {

@@ -50,9 +50,7 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => _properties[nameID] = value;
         public float GetFloat(int nameID) => _properties.TryGetValue(nameID, out var v) ? (float)v : 0f;
         public void SetColor(int nameID, Color value) => _properties[nameID] = value;
-        public Color GetColor(int nameID) => _properties.TryGetValue(nameID, out var v) ? (Color)v : default;
         public void SetVector(int nameID, Vector4 value) => _properties[nameID] = value;
-        public Vector4 GetVector(int nameID) => _properties.TryGetValue(nameID, out var v) ? (Vector4)v : default;
         public void EnableKeyword(string keyword)
         {
             if (!_keywords.Contains(keyword)) _keywords.Add(keyword);
@@ -77,10 +75,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Sprite : Object
-    {
-        public Texture2D texture { get; set; }
-    }
+    public sealed class Sprite : Object { }
 
     public sealed class Keyframe
     {
@@ -184,7 +179,5 @@ namespace UnityEngine
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 }

@@ -20,11 +20,6 @@ namespace UnityEngine
 
         public GameObject(string name) : this(name, SceneManager.GetActiveScene(), null) { }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
-
         internal GameObject(string name, Scene scene, Transform parent)
         {
             this.name = name;
@@ -43,7 +38,6 @@ namespace UnityEngine
         public bool activeInHierarchy => !_isDestroyed && _activeSelf &&
                                          (_transform._parent == null ? EngineLoop.SceneIsLoaded(_scene.handle) : _transform._parent.gameObject.activeInHierarchy);
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public Scene scene => _transform._parent == null ? _scene : _transform.root.gameObject._scene;
 
         public void SetActive(bool value)
@@ -88,12 +82,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => _components.FirstOrDefault(c => !c._isDestroyed && type.IsInstanceOfType(c));
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => _components.Where(c => !c._isDestroyed).OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -130,11 +118,9 @@ namespace UnityEngine
 
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
-        public string tag => _gameObject.tag;
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -193,10 +179,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
 
         public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(c => c._owner == this && ReferenceEquals(c._routine, routine));
-
-        public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutines(c => c == routine);
-
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(c => c._owner == this);
     }
 
     public class Transform : Component, IEnumerable
@@ -211,9 +193,6 @@ namespace UnityEngine
         }
 
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
-        public int GetSiblingIndex() => _parent?._children.IndexOf(this) ?? 0;
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -236,9 +215,6 @@ namespace UnityEngine
             _parent._children.Insert(Math.Clamp(index, 0, _parent._children.Count), this);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
         public Transform Find(string path)
         {
             Transform current = this;
@@ -254,13 +230,12 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A rect transform with no layout engine: its rect is its sizeDelta centred on its pivot.
+    /// A rect transform with no layout engine: its rect is its sizeDelta centred on its position.
     /// </summary>
     public sealed class RectTransform : Transform
     {
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 anchoredPosition { get; set; }
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+        public Rect rect => new Rect(-sizeDelta.x * 0.5f, -sizeDelta.y * 0.5f, sizeDelta.x, sizeDelta.y);
     }
 }

@@ -183,8 +183,6 @@ namespace UnityEngine
             EngineLoop.DestroyNow(obj);
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
-
         #endregion
     }
 }

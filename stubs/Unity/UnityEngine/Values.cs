@@ -16,7 +16,6 @@ namespace UnityEngine
         }
 
         public static Vector2 zero => new(0f, 0f);
-        public static Vector2 one => new(1f, 1f);
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
@@ -91,7 +90,6 @@ namespace UnityEngine
         }
 
         public static Color white => new(1f, 1f, 1f, 1f);
-        public static Color black => new(0f, 0f, 0f, 1f);
         public static Color clear => new(0f, 0f, 0f, 0f);
 
         public static bool operator ==(Color x, Color y) => x.Equals(y);
@@ -110,19 +108,6 @@ namespace UnityEngine
         public int right;
         public int top;
         public int bottom;
-
-        public RectOffset() { }
-
-        public RectOffset(int left, int right, int top, int bottom)
-        {
-            this.left = left;
-            this.right = right;
-            this.top = top;
-            this.bottom = bottom;
-        }
-
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public static class Mathf
