@@ -286,8 +286,12 @@ namespace Telbenix.Client
                         },
                         currentSequenceCTS.Token);
                 }
-                // This toast is queued once JoinToRoom has returned, whatever the callback
-                // reported.
+                // A failed join has left the room and goes back to the title with its own toast,
+                // so this toast is only for a join that succeeded.
+                if (_clientVRViewerLiveKitService.Room == null)
+                {
+                    return;
+                }
                 LocalizationSettings.StringDatabase.GetLocalizedStringAsync("LanguageTable", "CONNECTED_TO_MEDIA_SERVER").ToUniTask().ContinueWith((_localizedStringMessage) =>
                 {
                     _objectResolver.Resolve<ClientToastMessageMainSceneViewObject>().ShowAndAutoHide(_localizedStringMessage, 2f).Forget();

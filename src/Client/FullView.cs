@@ -47,11 +47,15 @@ namespace Telbenix.Client {
             _voiceOffBtn.gameObject.SetActive(false);
             _voiceOnBtn.gameObject.SetActive(false);
 
-            // Show only marks the user as joined and pulls the current texture. If the user is
-            // missing, the error is logged but the view still animates open with a blank screen.
+            // Show marks the user as joined and pulls the current texture. If the user is missing,
+            // the error is logged but the view still animates open with a blank screen.
             var remoteUser = _clientVRViewerLiveKitService.RemoteUsers.FirstOrDefault(_remoteUser => string.Equals(_remoteUser.Id, userId));
             if (remoteUser != null) {
                 OnUserJoined((remoteUser, false));
+                // As MultiView.Show replays it: a user already publishing video is not unpublished.
+                if (remoteUser.VideoStream != null) {
+                    OnVideoTrackSubscribed(remoteUser);
+                }
             }
             else {
                 Debug.LogError($"failed to show full view because user not found.\n[UserId: {userId}]");

@@ -50,7 +50,10 @@ namespace LiveKit
             this._context = SynchronizationContext.Current ?? UnityEngine.EngineLoop.Context;
             this._instruction = new ConnectInstruction();
             this._socket = new ClientWebSocket();
-            _ = this.Run(this._socket, new Uri(url.TrimEnd('/') + "/rtc?access_token=" + Uri.EscapeDataString(token)));
+            var _uri = new Uri(url.TrimEnd('/') + "/rtc?access_token=" + Uri.EscapeDataString(token));
+            // The socket is read on the thread pool, as the SDK reads on its own threads; only the events are posted.
+            var _socket = this._socket;
+            _ = Task.Run(() => this.Run(_socket, _uri));
             return this._instruction;
         }
 
