@@ -3,7 +3,6 @@
 // with its result, or faulted with its exception; a cancelled token ends the wait, checked once a frame.
 using System;
 using System.Threading;
-using UnityEngine;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace Cysharp.Threading.Tasks
@@ -26,10 +25,8 @@ namespace Cysharp.Threading.Tasks
                 return source.Task;
             }
             var operation = handle._operation;
-            bool finished = false;
             operation.Completed += () =>
             {
-                finished = true;
                 if (operation.Exception != null)
                 {
                     source.TrySetException(operation.Exception);
@@ -38,16 +35,7 @@ namespace Cysharp.Threading.Tasks
                 progress?.Report(1f);
                 source.TrySetResult(operation.Result is T result ? result : default);
             };
-            if (!finished && cancellationToken.CanBeCanceled)
-            {
-                EngineLoop.AddUpdateAction(() =>
-                {
-                    if (finished) return false;
-                    if (!cancellationToken.IsCancellationRequested) return true;
-                    source.TrySetCanceled(cancellationToken);
-                    return false;
-                });
-            }
+            source.CancelOnFrame(cancellationToken);
             return source.Task;
         }
     }

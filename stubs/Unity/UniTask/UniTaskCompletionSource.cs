@@ -5,6 +5,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using UnityEngine;
 
 namespace Cysharp.Threading.Tasks
 {
@@ -42,5 +43,17 @@ namespace Cysharp.Threading.Tasks
         /// <summary>Completes the way the given finished task did.</summary>
         internal bool TrySetFrom(Task<T> task) =>
             task.IsCanceled ? TrySetCanceled() : task.IsFaulted ? TrySetException(task.Exception.InnerException) : TrySetResult(task.Result);
+
+        /// <summary>Until the task completes, checks the token once a frame and cancels the task when it is cancelled.</summary>
+        internal void CancelOnFrame(CancellationToken cancellationToken)
+        {
+            if (!cancellationToken.CanBeCanceled || _source.Task.IsCompleted) return;
+            EngineLoop.AddUpdateAction(() =>
+            {
+                if (_source.Task.IsCompleted) return false;
+                if (cancellationToken.IsCancellationRequested) TrySetCanceled(cancellationToken);
+                return !_source.Task.IsCompleted;
+            });
+        }
     }
 }

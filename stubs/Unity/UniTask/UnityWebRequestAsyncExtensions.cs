@@ -5,7 +5,6 @@
 // checked once a frame.
 using System;
 using System.Threading;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace Cysharp.Threading.Tasks
@@ -20,10 +19,8 @@ namespace Cysharp.Threading.Tasks
                 source.TrySetCanceled(cancellationToken);
                 return source.Task;
             }
-            bool finished = false;
             asyncOperation.completed += _ =>
             {
-                finished = true;
                 var request = asyncOperation.webRequest;
                 if (request.result == UnityWebRequest.Result.Success)
                 {
@@ -35,16 +32,7 @@ namespace Cysharp.Threading.Tasks
                     source.TrySetException(new UnityWebRequestException(request));
                 }
             };
-            if (!finished && cancellationToken.CanBeCanceled)
-            {
-                EngineLoop.AddUpdateAction(() =>
-                {
-                    if (finished) return false;
-                    if (!cancellationToken.IsCancellationRequested) return true;
-                    source.TrySetCanceled(cancellationToken);
-                    return false;
-                });
-            }
+            source.CancelOnFrame(cancellationToken);
             return source.Task;
         }
     }
