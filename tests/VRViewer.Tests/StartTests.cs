@@ -96,6 +96,7 @@ namespace VRViewer.Tests
             busy.Start();
             var busyPort = ((IPEndPoint)busy.LocalEndpoint).Port;
             string dataPath;
+            int goodPort;
             using (var run = new PlayerRun())
             {
                 dataPath = run.DataPath;
@@ -115,7 +116,11 @@ namespace VRViewer.Tests
                 Save(run, "The port number is not valid.");
                 run.Do($"type {OFFLINE}/ServerPortInputField {busyPort}");
                 Save(run, "The port is already in use.");
-                run.Do($"type {OFFLINE}/ServerPortInputField 7890");
+                var free = new TcpListener(IPAddress.Any, 0);
+                free.Start();
+                goodPort = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                run.Do($"type {OFFLINE}/ServerPortInputField {goodPort}");
                 run.Do($"type {OFFLINE}/ClassCodeInputField ABC");
                 Save(run, "The class code must be 6 characters.");
 
@@ -127,7 +132,7 @@ namespace VRViewer.Tests
             {
                 OpenOfflineOptions(run, alreadyOffline: true);
                 Assert.Contains($"{OFFLINE}/ServerIpInputField: input \"127.0.0.1\"", run.Screen);
-                Assert.Contains($"{OFFLINE}/ServerPortInputField: input \"7890\"", run.Screen);
+                Assert.Contains($"{OFFLINE}/ServerPortInputField: input \"{goodPort}\"", run.Screen);
                 Assert.Contains($"{OFFLINE}/ClassCodeInputField: input \"ABC123\"", run.Screen);
             }
         }
