@@ -14,17 +14,14 @@ namespace VRViewer.Tests
         private const string KEY = "devkey";
         private const string SECRET = "devsecret";
 
-        private static string Token(string key, string secret, TimeSpan expiration) =>
-            new LiveKitTokenGenerator(key, secret).GenerateToken("ABC123", "viewer-1", "Viewer_127.0.0.1",
-                new Dictionary<string, string> { { "deviceModel", "windows" } }, false, true, expiration);
-
         private static byte[] FromBase64Url(string text) =>
             Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/').PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
 
         [Fact]
         public void TokenIsSignedWithTheSecretAndCarriesTheViewersGrant()
         {
-            var parts = Token(KEY, SECRET, TimeSpan.FromHours(24)).Split('.');
+            var parts = new LiveKitTokenGenerator(KEY, SECRET).GenerateToken("ABC123", "viewer-1", "Viewer_127.0.0.1",
+                new Dictionary<string, string> { { "deviceModel", "windows" } }, false, true, TimeSpan.FromHours(24)).Split('.');
 
             var signature = HMACSHA256.HashData(Encoding.UTF8.GetBytes(SECRET), Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]));
             Assert.Equal(signature, FromBase64Url(parts[2]));
