@@ -27,7 +27,7 @@ namespace Telbenix.Utility
             {
                 lock (_lock)
                 {
-                    return _list.Count;
+                    return _isDisposed ? 0 : _list.Count;
                 }
             }
         }
@@ -198,7 +198,7 @@ namespace Telbenix.Utility
             {
                 // A snapshot is taken under the lock, so the list can change during enumeration.
                 // The snapshot array is cleared once enumeration ends.
-                return EnumerateAndClear(_list.ToArray()).GetEnumerator();
+                return EnumerateAndClear(_isDisposed ? Array.Empty<IDisposable>() : _list.ToArray()).GetEnumerator();
             }
         }
 
@@ -206,7 +206,7 @@ namespace Telbenix.Utility
         {
             lock (_lock)
             {
-                return EnumerateAndClear(_list.ToArray()).GetEnumerator();
+                return EnumerateAndClear(_isDisposed ? Array.Empty<IDisposable>() : _list.ToArray()).GetEnumerator();
             }
         }
 

@@ -176,6 +176,9 @@ namespace VRViewer.Tests
             composite.AddLast(new Probe(log, "last"));
 
             Assert.Equal(new[] { "first", "last" }, log);
+            // A disposed composite counts and enumerates as empty.
+            Assert.Equal(0, composite.Count);
+            Assert.Empty(composite);
         }
 
         [Fact]
