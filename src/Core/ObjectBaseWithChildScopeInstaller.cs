@@ -50,8 +50,8 @@ namespace Telbenix.Core
         /// </summary>
         void IDisposable.Dispose()
         {
-            // Cleanup runs when the ChildScope container is disposed. The AddTo inside
-            // InnerInitialize still covers destruction of the object.
+            // Cleanup runs when the ChildScope container is disposed, or earlier when the object
+            // is destroyed first (OnDestroy below). A second call does nothing.
             InnerDestroy();
         }
         #endregion
@@ -61,10 +61,11 @@ namespace Telbenix.Core
         protected override void Awake() { }
         /// <summary>
         /// Empty overrides stop ObjectBase from running the inner steps a second time from Unity
-        /// callbacks. Subclasses that override these again must not call base.
+        /// callbacks. Subclasses that override these again must not call base. OnDestroy still
+        /// cleans up an object destroyed before its ChildScope container is disposed.
         /// </summary>
         protected override void Start() { }
-        protected override void OnDestroy() { }
+        protected override void OnDestroy() { InnerDestroy(); }
         #endregion
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using UnityEngine.AddressableAssets;
@@ -63,8 +64,9 @@ namespace Telbenix.Core
                 // 카탈로그 업데이트
                 var updateCatalogs = await Addressables.UpdateCatalogs(true, removeCatalogPaths, autoReleaseHandle: true).ToUniTask(cancellationToken: linkedCTS.Token);
 
-                // 다운로드 용량 획득
-                var downloadSize = await Addressables.GetDownloadSizeAsync(updateCatalogs).ToUniTask(cancellationToken: linkedCTS.Token);
+                // 다운로드 용량 획득 (the updated catalogs' keys locate the bundles; a locator itself is no key)
+                var updateKeys = updateCatalogs.SelectMany(locator => locator.Keys).ToList();
+                var downloadSize = await Addressables.GetDownloadSizeAsync(updateKeys).ToUniTask(cancellationToken: linkedCTS.Token);
                 // Zero bytes means everything is already cached, so the user is not asked.
                 if (downloadSize == 0)
                 {
@@ -81,13 +83,18 @@ namespace Telbenix.Core
                 }
 
                 // 번들 다운로드
-                downloadDependenciesHandle = Addressables.DownloadDependenciesAsync(updateCatalogs, autoReleaseHandle: false);
+                downloadDependenciesHandle = Addressables.DownloadDependenciesAsync(updateKeys, Addressables.MergeMode.Union, autoReleaseHandle: false);
                 // Polls once per frame. The token passed to the wait is how cancellation
                 // interrupts the loop.
                 while (downloadDependenciesHandle.IsDone == false)
                 {
                     onDownloadingStatus(downloadDependenciesHandle.GetDownloadStatus().DownloadedBytes, downloadDependenciesHandle.GetDownloadStatus().TotalBytes);
                     await UniTask.WaitForEndOfFrame(linkedCTS.Token);
+                }
+                // A failed download ends the loop too; it fails the patch instead of returning as done.
+                if (downloadDependenciesHandle.Status == AsyncOperationStatus.Failed)
+                {
+                    throw new System.Exception("failed to download bundles", downloadDependenciesHandle.OperationException);
                 }
                 // A final report after completion lets the caller see the last values, for example
                 // 5242880 of 5242880 bytes.

@@ -136,5 +136,16 @@ namespace VRViewer.Tests
             Assert.Equal(new[] { "scenes_a1.bundle", "ui_b7.bundle" }, Bundles(cache));
             Assert.Equal(File.ReadAllBytes(Path.Combine(remote, "ui_b7.bundle")), File.ReadAllBytes(Path.Combine(cache, "ui_b7.bundle")));
         }
+
+        [Fact]
+        public void AFailedDownloadFailsThePatch()
+        {
+            var service = StartPlayer(out var remote, out var cache);
+            Publish(remote, "v1", ("scenes_a1.bundle", 1000), ("ui_b7.bundle", 2500));
+            File.Delete(Path.Combine(remote, "ui_b7.bundle"));
+
+            var exception = Assert.ThrowsAny<Exception>(() => Patch(service, true));
+            Assert.Equal("failed to download bundles", exception.Message);
+        }
     }
 }

@@ -164,6 +164,12 @@ namespace VRViewer.Tests
             Assert.Equal(new[] { "initialized@0" }, recorder.Calls);
             EngineLoop.RunFrame(0.1f);
             Assert.Equal(new[] { "initialized@0", "started@1" }, recorder.Calls);
+            // Destroyed before its scope: the run token is cancelled and dropped with the object.
+            var runCTS = (System.Threading.CancellationTokenSource)RunCTS(recorder);
+            UnityEngine.Object.Destroy(recorder.gameObject);
+            EngineLoop.RunFrame(0.1f);
+            Assert.True(runCTS.IsCancellationRequested);
+            Assert.Null(RunCTS(recorder));
             Assert.Empty(_exceptions);
         }
 

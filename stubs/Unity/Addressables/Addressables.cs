@@ -11,7 +11,8 @@
 //                    changed bundle comes under a new file name)
 //   The cache, <persistentDataPath>/AddressablesCache, has the same layout: the last applied catalog.json and the
 //   bundles downloaded so far. A catalog update is a remote hash other than the cached one; a bundle is downloaded
-//   when no file of its name is in the cache.
+//   when no file of its name is in the cache. A catalog's keys are its bundle file names, located through the
+//   applied catalog; a locator is no key.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -110,6 +111,7 @@ namespace UnityEngine.AddressableAssets
 
             public string LocatorId { get; }
             public List<Bundle> Bundles { get; }
+            public IEnumerable<object> Keys => Bundles.Select(b => b.file);
         }
 
         const string CATALOG = "catalog.json";
@@ -149,12 +151,14 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<long> GetDownloadSizeAsync(IEnumerable keys) =>
             new(ResourceOperation.Run(() => Missing(keys).Sum(b => b.bundle.size)));
 
-        /// <summary>Copies the key's bundles that are not in the cache from the remote folder, one a frame.</summary>
-        public static AsyncOperationHandle DownloadDependenciesAsync(object key, bool autoReleaseHandle = false)
+        public enum MergeMode { Union }
+
+        /// <summary>Copies the keys' bundles that are not in the cache from the remote folder, one a frame.</summary>
+        public static AsyncOperationHandle DownloadDependenciesAsync(IEnumerable keys, MergeMode mode, bool autoReleaseHandle = false)
         {
             var operation = new ResourceOperation { AutoRelease = autoReleaseHandle };
             List<(string folder, Bundle bundle)> pending;
-            try { pending = Missing(key); }
+            try { pending = Missing(keys); }
             catch (Exception e)
             {
                 EngineLoop.Context.Post(_ => operation.Fail(e), null);
@@ -206,13 +210,19 @@ namespace UnityEngine.AddressableAssets
 
         static Catalog ReadCatalog(string path) => JsonConvert.DeserializeObject<Catalog>(File.ReadAllText(path));
 
+        static List<Bundle> AppliedBundles()
+        {
+            var cached = Path.Combine(CacheFolder, CATALOG);
+            return File.Exists(cached) ? ReadCatalog(cached).bundles : new List<Bundle>();
+        }
+
         static List<(string folder, Bundle bundle)> Missing(object key) =>
             Bundles(key).DistinctBy(b => b.bundle.file).Where(b => !File.Exists(Path.Combine(CacheFolder, b.bundle.file))).ToList();
 
         static IEnumerable<(string folder, Bundle bundle)> Bundles(object key) => key switch
         {
-            CatalogLocator locator => locator.Bundles.Select(b => (Path.GetDirectoryName(locator.LocatorId), b)),
             IEnumerable keys and not string => keys.Cast<object>().SelectMany(Bundles).ToList(),
+            string file when AppliedBundles().Find(b => b.file == file) is { } bundle => new[] { (RemoteContentFolder, bundle) },
             _ => throw new Exception($"No location found for key '{key}'"),
         };
 

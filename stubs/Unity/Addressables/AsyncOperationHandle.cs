@@ -1,10 +1,12 @@
 // Stand-in for Unity's Addressables package, UnityEngine.ResourceManagement.AsyncOperations: AsyncOperationHandle,
-// AsyncOperationHandle<TObject> and DownloadStatus. A handle is a view of one operation that the Addressables and
+// AsyncOperationHandle<TObject>, AsyncOperationStatus and DownloadStatus. A handle is a view of one operation that the Addressables and
 // Localization stand-ins complete on the main thread on a later frame; Release invalidates every copy of the handle.
 using System;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
+    public enum AsyncOperationStatus { None, Succeeded, Failed }
+
     public struct DownloadStatus
     {
         public long TotalBytes;
@@ -74,6 +76,10 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public bool IsValid() => _operation is { Released: false };
 
         public DownloadStatus GetDownloadStatus() => Valid.Download;
+
+        public AsyncOperationStatus Status => !Valid.IsDone ? AsyncOperationStatus.None : _operation.Exception == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
+
+        public Exception OperationException => Valid.Exception;
 
         ResourceOperation Valid => IsValid() ? _operation : throw new Exception("Attempting to use an invalid operation handle");
     }

@@ -1,9 +1,10 @@
 // Stand-in for Unity's Addressables package, UnityEngine.AddressableAssets.ResourceLocators.IResourceLocator: what
-// UpdateCatalogs returns, one per catalog, and what GetDownloadSizeAsync and DownloadDependenciesAsync take as keys.
+// UpdateCatalogs returns, one per catalog, with the keys that GetDownloadSizeAsync and DownloadDependenciesAsync take.
 namespace UnityEngine.AddressableAssets.ResourceLocators
 {
     public interface IResourceLocator
     {
         string LocatorId { get; }
+        System.Collections.Generic.IEnumerable<object> Keys { get; }
     }
 }
