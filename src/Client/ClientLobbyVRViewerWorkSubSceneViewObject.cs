@@ -58,7 +58,7 @@ namespace Telbenix.Client
         private async UniTask<Result_GetAppAccessInfo> GetAppAccessInfo(string classCode, CancellationToken cancellationToken = default)
         {
             // Any failure here yields null instead of throwing, so the caller needs only one null
-            // check.
+            // check. Cancellation is no failure and passes through.
             try
             {
                 // The class code is sent as the class_code field in a JSON POST body.
@@ -110,16 +110,13 @@ namespace Telbenix.Client
                     return null;
                 }
             }
-            catch (Exception exception)
+            // Cancellation comes from hiding the view or starting a new sequence. It is not caught,
+            // so it ends the sequence instead of counting as a failed lookup.
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                // Cancellation comes from hiding the view or starting a new sequence, so it
-                // returns null without logging an error.
-                if(exception is not OperationCanceledException)
-                {
-                    Debug.LogError("failed to get app access info\n" +
-                                   "[class code : " + classCode + "]" +
-                                   $"[error : {exception.Message}]");
-                }
+                Debug.LogError("failed to get app access info\n" +
+                               "[class code : " + classCode + "]" +
+                               $"[error : {exception.Message}]");
                 return null;
             }
         }

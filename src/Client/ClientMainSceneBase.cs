@@ -99,6 +99,8 @@ namespace Telbenix.Client
             {
                 if (loadingSceneOperationHandle.IsValid())
                 {
+                    // The scene goes here, so a later UnloadSubScene must not unload it again.
+                    _loadedSubSceneInfo = null;
                     await Addressables.UnloadSceneAsync(
                         loadingSceneOperationHandle,
                         UnloadSceneOptions.UnloadAllEmbeddedSceneObjects,

@@ -78,7 +78,7 @@ namespace Telbenix.Client
                     request.downloadHandler = new DownloadHandlerBuffer();
                     request.SetRequestHeader("Content-Type", "application/json");
 
-                    await request.SendWebRequest().ToUniTask();
+                    await request.SendWebRequest().ToUniTask(cancellationToken: cancellationToken);
 
                     // check response
                     if (request.result == UnityWebRequest.Result.Success)
@@ -125,17 +125,14 @@ namespace Telbenix.Client
                     }
                 }
             }
-            catch (Exception exception)
+            // Cancellation is expected when the screen closes or the button is clicked again. It
+            // is not caught here, so the caller can tell it from a failure.
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                // Cancellation is expected when the screen closes, so it returns null without
-                // logging an error.
-                if (exception is not OperationCanceledException)
-                {
-                    Debug.LogError(
-                        $"failed to get app access info\n" + 
-                        $"[class code : {classCode}]" +
-                        $"[error : {exception.Message}]");
-                }
+                Debug.LogError(
+                    $"failed to get app access info\n" + 
+                    $"[class code : {classCode}]" +
+                    $"[error : {exception.Message}]");
                 return null;
             }
         }
@@ -222,14 +219,14 @@ namespace Telbenix.Client
             try
             {
                 // show wait panel
-                await _clientCircleProgressMainSceneViewObject.Show(string.Empty, _runCTS.Token);
+                await _clientCircleProgressMainSceneViewObject.Show(string.Empty, cts.Token);
                 
                 // try get app access info
                 var classCode = _classCodeInputField.text.Trim();
-                var result = await GetAppAccessInfo(classCode, _runCTS.Token);
+                var result = await GetAppAccessInfo(classCode, cts.Token);
 
-                // Null covers a transport failure, a non-200 return code, a result code other than
-                // 1, and cancellation, and all of them show the same message.
+                // Null covers a transport failure, a non-200 return code and a result code other
+                // than 1, and all of them show the same message.
                 if (result == null)
                 {
                     var msg = await LocalizationSettings.StringDatabase.GetLocalizedStringAsync("LanguageTable", "FAILED_REGISTER_CLASS_CODE");
@@ -253,17 +250,24 @@ namespace Telbenix.Client
                     .Forget();
                 }
             }
+            catch (OperationCanceledException)
+            {
+                // Hidden or clicked again: the registration was cancelled, which is no failure.
+            }
             catch
             {
-                // Any exception thrown in the try block ends in the same localized failure toast
-                // as a null result.
+                // Any other exception thrown in the try block ends in the same localized failure
+                // toast as a null result.
                 var msg = await LocalizationSettings.StringDatabase.GetLocalizedStringAsync("LanguageTable", "FAILED_REGISTER_CLASS_CODE");
                 _clientToastMessageMainSceneViewObject.ShowAndAutoHide(msg).Forget();
             }
             finally
             {
-                // hide wait panel
-                await _clientCircleProgressMainSceneViewObject.Hide();
+                // hide wait panel, unless a later click has taken it over for its own request
+                if (_registerCTS == null || ReferenceEquals(_registerCTS, cts))
+                {
+                    await _clientCircleProgressMainSceneViewObject.Hide();
+                }
                 
                 // Clear the field only if it still holds this click's source. A later click may
                 // have replaced it, and that one must stay reachable for OnHiding.

@@ -72,7 +72,7 @@ namespace Telbenix.Client
         }
         /// <summary>
         /// Asks the backend for the server address and port tied to a class code. Returns null on
-        /// any failure, logging a warning or error except on cancellation.
+        /// any failure, logging a warning or error; cancellation is no failure and passes through.
         /// </summary>
         private async UniTask<Result_GetAppAccessInfo?> GetAppAccessInfo(string classCode, CancellationToken cancellationToken = default)
         {
@@ -143,15 +143,14 @@ namespace Telbenix.Client
                     }
                 }
             }
-            catch (Exception ex)
+            // Cancellation is expected when the dialog hides or a newer refresh starts, so it is
+            // neither logged nor turned into a failed lookup.
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                // Cancellation is expected when the dialog hides or a newer refresh starts, so it
-                // is not logged as an error.
-                if(ex is not OperationCanceledException)
-                    UnityEngine.Debug.LogError($"failed to get app access info\n[class code : {classCode}][error : {ex.Message}]");
+                UnityEngine.Debug.LogError($"failed to get app access info\n[class code : {classCode}][error : {ex.Message}]");
             }
-            // Reached on a failed request or any exception; callers treat null as "no address
-            // available".
+            // Reached on a failed request or any other exception; callers treat null as "no
+            // address available".
             return null;
         }
         /// <summary>
@@ -191,8 +190,8 @@ namespace Telbenix.Client
                 {
                     await _clientCircleProgressMainSceneViewObject.Show(cancellationToken: linkedCTS.Token);
                     string classCode = rootSavedData.onlineInfo.classCode;
-                    // A null result means any failure: a transport error, a non-200 return code, a
-                    // result code other than 1, or cancellation.
+                    // A null result means any failure: a transport error, a non-200 return code or a
+                    // result code other than 1. Cancellation ends in the catch below instead.
                     Result_GetAppAccessInfo? result = await GetAppAccessInfo(classCode, cancellationToken: linkedCTS.Token);
                     if(result == null)
                     {
@@ -206,7 +205,11 @@ namespace Telbenix.Client
                         _onlinePanel.classCodeText.text = result.classCode;
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    if (ex is not OperationCanceledException)
+                        UnityEngine.Debug.LogError($"failed to refresh the online panel\n[error : {ex.Message}]");
+                }
                 finally
                 {
                     // Runs on success, failure and cancellation alike, so the progress spinner is
@@ -222,6 +225,10 @@ namespace Telbenix.Client
             // offline
             else
             {
+                // A pending online lookup is stopped, so its late reply cannot touch the hidden
+                // online panel.
+                _refreshOnlinePanelCTS?.Cancel();
+                _refreshOnlinePanelCTS = null;
                 _onlineBtn.gameObject.SetActive(false);
                 _offlineBtn.gameObject.SetActive(true);
                 _onlinePanel.serverIpText.text = string.Empty;

@@ -22,6 +22,7 @@ namespace Telbenix.Client
         private readonly TMP_Text _messageText;
 
         private CancellationTokenSource?   _showAndAutoHideCTS;
+        private bool _isAutoHiding;
 
         /// <summary>
         /// ToastMessage를 보여주고 일정 시간을 기다리고 다시 숨긴다.<br/>
@@ -53,8 +54,11 @@ namespace Telbenix.Client
                 // 일정 시간 대기
                 await UniTask.Delay(TimeSpan.FromSeconds(duration), false, PlayerLoopTiming.Update, _showAndAutoHideCTS.Token);
 
-                // 숨김
-                await Hide(_showAndAutoHideCTS.Token);
+                // 숨김 (its own hiding status must not cancel it; a newer toast still does)
+                _isAutoHiding = true;
+                var hiding = Hide(_showAndAutoHideCTS.Token);
+                _isAutoHiding = false;
+                await hiding;
 
                 // 메세지 초기화
                 _messageText.text = string.Empty;
@@ -92,9 +96,9 @@ namespace Telbenix.Client
             
             AddToFirstDisposable(CurrentVisualStatus.Subscribe(_status =>
             {
-                // Any hide, including one started from outside, cancels the running auto-hide so
-                // it does not hide again or clear the text later.
-                if (_status == VisualStatus.HIDING)
+                // Any hide started from outside cancels the running auto-hide so it does not hide
+                // again or clear the text later. The auto-hide's own hide goes on.
+                if (_status == VisualStatus.HIDING && !_isAutoHiding)
                 {
                     OnHiding();
                 }

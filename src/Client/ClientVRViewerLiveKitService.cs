@@ -91,6 +91,7 @@ namespace Telbenix.Client
 
 
             private VideoStream? _videoStream;
+            private Coroutine? _videoStreamCoroutine;
             private VideoFrame? _videoFrame;
             public VideoStream? VideoStream => _videoStream;
             public VideoFrame? VideoFrame => _videoFrame;
@@ -103,14 +104,14 @@ namespace Telbenix.Client
                 _videoStream.TextureReceived += OnTextureReceived;
 
                 _videoStream.Start();
-                _service.StartCoroutine(_videoStream.Update());
+                _videoStreamCoroutine = _service.StartCoroutine(_videoStream.Update());
             }
             public void DetachVideoTrack()
             {
                 if (_videoStream is not null)
                 {
                     _videoFrame = null;
-                    _service.StopCoroutine(_videoStream.Update());
+                    _service.StopCoroutine(_videoStreamCoroutine);
                     _videoStream.Stop();
                     _videoStream.Dispose();
                     _videoStream = null;
@@ -291,7 +292,9 @@ namespace Telbenix.Client
                     if (_track is RemoteAudioTrack _audioTrack) // audio
                     {
                         var _remoteUser = _remoteUsers.FirstOrDefault(_remoteUser => string.Equals(_remoteUser.Id, _participant.Identity));
-                        if (_remoteUser == null && _participant is not null)
+                        // windows viewers are left out here too, as on joining and on video
+                        if (_remoteUser == null && _participant is not null
+                            && !(_participant.Attributes.TryGetValue("deviceModel", out var _value) && string.Equals(_value, "windows", StringComparison.OrdinalIgnoreCase)))
                         {
                             var _remoteParticipant = _participant;
                             _remoteUser = new RemoteUser(this);
@@ -344,6 +347,7 @@ namespace Telbenix.Client
 
                 if (_connectInstruction.IsError)
                 {
+                    _room.Disconnect();
                     _room = null;
                     throw new Exception($"failed to join room.\n[Room Name: {roomName}][UserId: {userId}]" + $"[Server: {_url}]\n");
                 }
@@ -354,7 +358,9 @@ namespace Telbenix.Client
             {
                 Debug.LogError($"failed to join to room.\n" + $"[Exception: {_ex}]");
                 LeaveFromRoom();
-                onResult?.Invoke(false);
+                // A cancelled join (the lobby hidden) is no failure to report.
+                if (_ex is not OperationCanceledException)
+                    onResult?.Invoke(false);
             }
         }
 

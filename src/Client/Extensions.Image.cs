@@ -117,7 +117,7 @@ namespace Telbenix.Client
         private void Update()
         {
             // Initialize may have thrown part way, leaving the transform unset.
-            if (_initialized == false) return;
+            if (_initialized == false || _rectTransform == null) return;
             
             if (_updateChanges)
             {
@@ -134,9 +134,9 @@ namespace Telbenix.Client
             {
                 if (_runtimeMaterial != null)
                 {
-                    // Only the play-mode copy is destroyed. In edit mode it is the shared asset,
-                    // which must never be destroyed.
-                    DestroyImmediate(_runtimeMaterial);
+                    // Destroys only the play-mode copy, which the image holds. Under a mask the
+                    // runtime material is the mask's pooled stencil material, which is not ours.
+                    DestroyImmediate(_image.material);
                     
                     _runtimeMaterial = null;
                 }

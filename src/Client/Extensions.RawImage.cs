@@ -109,7 +109,7 @@ namespace Telbenix.Client
         private void Update()
         {
             // Skips frames when setup was cut short by an exception.
-            if (_initialized == false) return;
+            if (_initialized == false || _rectTransform == null) return;
             
             if (_updateChanges)
             {
@@ -126,9 +126,9 @@ namespace Telbenix.Client
             {
                 if (_runtimeMaterial != null)
                 {
-                    // Destroys only the play-mode copy. In edit mode the field holds the shared
-                    // asset.
-                    DestroyImmediate(_runtimeMaterial);
+                    // Destroys only the play-mode copy, which the raw image holds. Under a mask the
+                    // runtime material is the mask's pooled stencil material, which is not ours.
+                    DestroyImmediate(_rawImage.material);
                     
                     _runtimeMaterial = null;
                 }

@@ -98,8 +98,9 @@ namespace Telbenix.Client {
 
             try {
                 // A click counts as single only if no second press lands within 0.2 s. The delay
-                // is 200 ms, and a second press cancels this token before OnSingleClick runs.
-                await UniTask.Delay((int)(DOUBLE_CLICK_TIME * 1000), false, cancellationToken: _clickCTS.Token);
+                // is 200 ms of unscaled time, as the double-click check measures, and a second
+                // press cancels this token before OnSingleClick runs.
+                await UniTask.Delay((int)(DOUBLE_CLICK_TIME * 1000), true, cancellationToken: _clickCTS.Token);
 
                 OnSingleClick();
             }

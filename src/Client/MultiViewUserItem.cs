@@ -74,7 +74,7 @@ namespace Telbenix.Client
 
             try
             {
-                await UniTask.Delay((int)(DOUBLE_CLICK_TIME * 1000), cancellationToken: _clickCTS.Token);
+                await UniTask.Delay((int)(DOUBLE_CLICK_TIME * 1000), true, cancellationToken: _clickCTS.Token);
                 OnSingleClick();
             }
             catch (OperationCanceledException) { }

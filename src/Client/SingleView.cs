@@ -30,9 +30,8 @@ namespace Telbenix.Client
 
         public void Show()
         {
-            // This subscribes again on every Show; Hide never unsubscribes, so repeated shows run
-            // the handler more than once per selection.
-            users.OnSelectecd += (_selectedUserItem, _isSelected) =>
+            // The handler is set, not added, so repeated shows still run it once per selection.
+            users.OnSelectecd = (_selectedUserItem, _isSelected) =>
             {
                 // Deselect events are ignored, so the enlarged view keeps the last selected user.
                 if (_isSelected)

@@ -210,6 +210,24 @@ namespace VRViewer.Tests
             Assert.Single(Log.Split('\n'), line => line.StartsWith(REFUSED)); // the lobby was not entered again
         }
 
+        [Fact]
+        public void ClosingTheRegistrationDuringItsLookupIsNoFailure()
+        {
+            // Accepts connections and never answers, so the lookup stays pending until it is cancelled.
+            using var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            using var run = new PlayerRun(version: NEWEST);
+            OpenRegistration(run);
+            Environment.SetEnvironmentVariable("BACKEND_HOST_ADDRESS", $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/");
+            Register(run, "ABC123");
+            run.UntilShown("[CircleProgress]");
+            run.Frames(0.5f); // the wait panel is up and the lookup is sent
+            run.Do($"click {REGISTER}/CloseBtn");
+            run.Until(() => !run.Screen.Contains("[CircleProgress]"), 3f, "the registration's wait panel to go");
+            run.Frames(1f);
+            Assert.DoesNotContain("[Toast]", run.Screen);
+        }
+
         static void OpenOnlineOptions(PlayerRun run)
         {
             run.UntilShown(TITLE);

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.RegularExpressions;
 using Backend;
@@ -231,6 +233,32 @@ namespace VRViewer.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LoggingOutDuringTheLookupOrTheJoinIsNoFailure(bool online)
+        {
+            // Accepts connections and never answers: the online lookup or the offline join stays pending.
+            using var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var port = ((IPEndPoint)silent.LocalEndpoint).Port;
+            if (online) PlayerRun.BackendAddress = $"http://127.0.0.1:{port}/";
+            using var run = Enter(change: data =>
+            {
+                data.autoEnter = true;
+                if (online) (data.connectionMode, data.onlineInfo.classCode) = (ConnectionMode.ONLINE, "XYZ789");
+                else data.offlineInfo.serverPort = port;
+            });
+            run.UntilShown("Lobby/TopMenuView/MenuBtn");
+            run.Do("click Lobby/TopMenuView/MenuBtn");
+            run.UntilShown("QuitOrLogOut/LogOutBtn: button");
+            run.Do("click QuitOrLogOut/LogOutBtn");
+            run.UntilShown("Title/EnterBtn: button");
+            run.Frames(1f);
+            Assert.DoesNotContain("[Toast]", run.Screen);
+            Assert.True(Resolve<IRootSavedDataRepository>().GetSavedData().autoEnter);
+        }
+
         [Fact]
         public void MenuLogsOutToTheTitleLeavingTheRoomOrQuits()
         {
@@ -262,10 +290,12 @@ namespace VRViewer.Tests
             secondViewer.ConnectAsync(new Uri($"ws://127.0.0.1:{_server.Port}/rtc?access_token={token}"), default).Wait();
             _server.Join("w1", "Desk", "windows");
             _server.Video("w1", 640, 480, 0);
+            _server.Audio("w1");
             _server.Join("q1", "Charlie", "quest");
             run.Until(() => Names(run).Length > 0);
             run.Frames(0.5f);
             Assert.Equal(new[] { "Charlie" }, Names(run));
+            Assert.DoesNotContain("audio_w1", run.Screen);
             Assert.Equal(4, _server.Members(ROOM).Count);
         }
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Telbenix.Client;
+using Telbenix.Core;
 using UnityEngine;
 using Xunit;
 
@@ -47,6 +48,9 @@ namespace VRViewer.Tests
             {
                 run.UntilShown("Toast/MessageText: \"The server information is not set up yet.\"");
                 run.UntilShown("Title/AutoEnterToggle: toggle [ ]");
+                // The toast's own hide runs to its end.
+                var toast = EngineLoop.AllObjects.Select(o => o.GetComponent<ClientToastMessageMainSceneViewObject>()).First(t => t != null);
+                run.Until(() => toast.CurrentVisualStatus.CurrentValue == ViewObjectBase.VisualStatus.HIDDEN, what: "the toast to hide");
             }
             using (var run = new PlayerRun(dataPath))
             {

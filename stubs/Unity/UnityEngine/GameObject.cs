@@ -149,7 +149,6 @@ namespace UnityEngine
     public sealed class Coroutine
     {
         internal readonly Stack<IEnumerator> _stack = new();
-        internal readonly IEnumerator _routine;
         internal readonly MonoBehaviour _owner;
         internal object _waitingOn;
         internal bool _isDone;
@@ -157,7 +156,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             _owner = owner;
-            _routine = routine;
             _stack.Push(routine);
         }
     }
@@ -178,7 +176,7 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
 
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(c => c._owner == this && ReferenceEquals(c._routine, routine));
+        public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutines(c => c._owner == this && c == routine);
     }
 
     public class Transform : Component, IEnumerable
