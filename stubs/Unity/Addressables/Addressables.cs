@@ -103,13 +103,8 @@ namespace UnityEngine.AddressableAssets
 
         sealed class CatalogLocator : IResourceLocator
         {
-            public CatalogLocator(string path, Catalog catalog)
-            {
-                LocatorId = path;
-                Bundles = catalog.bundles;
-            }
+            public CatalogLocator(Catalog catalog) => Bundles = catalog.bundles;
 
-            public string LocatorId { get; }
             public List<Bundle> Bundles { get; }
             public IEnumerable<object> Keys => Bundles.Select(b => b.file);
         }
@@ -136,7 +131,7 @@ namespace UnityEngine.AddressableAssets
                     var catalog = ReadCatalog(path);
                     Directory.CreateDirectory(CacheFolder);
                     File.Copy(path, Path.Combine(CacheFolder, CATALOG), true);
-                    locators.Add(new CatalogLocator(path, catalog));
+                    locators.Add(new CatalogLocator(catalog));
                 }
                 if (autoCleanBundleCache)
                 {
@@ -149,7 +144,7 @@ namespace UnityEngine.AddressableAssets
 
         /// <summary>The bytes still to download for the keys: the sizes of their bundles that are not in the cache.</summary>
         public static AsyncOperationHandle<long> GetDownloadSizeAsync(IEnumerable keys) =>
-            new(ResourceOperation.Run(() => Missing(keys).Sum(b => b.bundle.size)));
+            new(ResourceOperation.Run(() => Missing(keys).Sum(b => b.size)));
 
         public enum MergeMode { Union }
 
@@ -157,26 +152,26 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle DownloadDependenciesAsync(IEnumerable keys, MergeMode mode, bool autoReleaseHandle = false)
         {
             var operation = new ResourceOperation { AutoRelease = autoReleaseHandle };
-            List<(string folder, Bundle bundle)> pending;
+            List<Bundle> pending;
             try { pending = Missing(keys); }
             catch (Exception e)
             {
                 EngineLoop.Context.Post(_ => operation.Fail(e), null);
                 return new(operation);
             }
-            operation.Download.TotalBytes = pending.Sum(b => b.bundle.size);
+            operation.Download.TotalBytes = pending.Sum(b => b.size);
             EngineLoop.AddUpdateAction(() =>
             {
                 if (operation.Released) return false;
                 if (pending.Count > 0)
                 {
-                    var (folder, bundle) = pending[0];
+                    var bundle = pending[0];
                     pending.RemoveAt(0);
                     try
                     {
                         Directory.CreateDirectory(CacheFolder);
                         var target = Path.Combine(CacheFolder, bundle.file);
-                        File.Copy(Path.Combine(folder, bundle.file), target, true);
+                        File.Copy(Path.Combine(RemoteContentFolder, bundle.file), target, true);
                         operation.Download.DownloadedBytes += new FileInfo(target).Length;
                     }
                     catch (Exception e)
@@ -216,13 +211,17 @@ namespace UnityEngine.AddressableAssets
             return File.Exists(cached) ? ReadCatalog(cached).bundles : new List<Bundle>();
         }
 
-        static List<(string folder, Bundle bundle)> Missing(object key) =>
-            Bundles(key).DistinctBy(b => b.bundle.file).Where(b => !File.Exists(Path.Combine(CacheFolder, b.bundle.file))).ToList();
-
-        static IEnumerable<(string folder, Bundle bundle)> Bundles(object key) => key switch
+        /// <summary>The keys' bundles, located through the applied catalog (read once), that are not in the cache.</summary>
+        static List<Bundle> Missing(object key)
         {
-            IEnumerable keys and not string => keys.Cast<object>().SelectMany(Bundles).ToList(),
-            string file when AppliedBundles().Find(b => b.file == file) is { } bundle => new[] { (RemoteContentFolder, bundle) },
+            var applied = AppliedBundles();
+            return Bundles(key, applied).DistinctBy(b => b.file).Where(b => !File.Exists(Path.Combine(CacheFolder, b.file))).ToList();
+        }
+
+        static IEnumerable<Bundle> Bundles(object key, List<Bundle> applied) => key switch
+        {
+            IEnumerable keys and not string => keys.Cast<object>().SelectMany(k => Bundles(k, applied)).ToList(),
+            string file when applied.Find(b => b.file == file) is { } bundle => new[] { bundle },
             _ => throw new Exception($"No location found for key '{key}'"),
         };
 

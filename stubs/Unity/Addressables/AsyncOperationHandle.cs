@@ -1,6 +1,7 @@
 // Stand-in for Unity's Addressables package, UnityEngine.ResourceManagement.AsyncOperations: AsyncOperationHandle,
-// AsyncOperationHandle<TObject>, AsyncOperationStatus and DownloadStatus. A handle is a view of one operation that the Addressables and
-// Localization stand-ins complete on the main thread on a later frame; Release invalidates every copy of the handle.
+// AsyncOperationHandle<TObject>, AsyncOperationStatus and DownloadStatus. A handle is a view of one operation that the
+// Addressables and Localization stand-ins complete on the main thread on a later frame; Release invalidates every copy
+// of the handle.
 using System;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations

@@ -4,7 +4,6 @@ namespace UnityEngine.AddressableAssets.ResourceLocators
 {
     public interface IResourceLocator
     {
-        string LocatorId { get; }
         System.Collections.Generic.IEnumerable<object> Keys { get; }
     }
 }
