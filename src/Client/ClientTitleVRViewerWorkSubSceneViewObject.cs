@@ -78,13 +78,13 @@ namespace Telbenix.Client
                 // 버전 비교는 직접 파싱
                 patchVersions.versions.Sort((a, b) => CompareVersion(a.version, b.version));
                 // An empty list yields null, and then no prompt is shown.
-                var lastestVersion = patchVersions.versions.LastOrDefault();
-                if (lastestVersion == null)
+                var latestVersion = patchVersions.versions.LastOrDefault();
+                if (latestVersion == null)
                     return;
 
                 // Only a strictly newer remote version prompts. An equal or older one does
                 // nothing.
-                if (CompareVersion(Application.version, lastestVersion.version) < 0)
+                if (CompareVersion(Application.version, latestVersion.version) < 0)
                 {
                     // The three strings are fetched one after another, and the dialog opens only
                     // once all are resolved. These chains are fire-and-forget, so the finally
@@ -105,7 +105,7 @@ namespace Telbenix.Client
                                         // The patcher path is relative to the process working
                                         // directory, one level up.
                                         string fullPath = Path.GetFullPath(PATCHER);
-                                        var jsonString = JsonConvert.SerializeObject(lastestVersion);
+                                        var jsonString = JsonConvert.SerializeObject(latestVersion);
                                         // The chosen version entry is passed to the patcher as
                                         // Base64 of its JSON. Base64 keeps quotes and spaces out
                                         // of the command line.

@@ -258,22 +258,20 @@ namespace Telbenix.Client
                     }
                 };
 
-                LiveKit.Room.SubscribeDelegate _publishFrameFunc;
-                _publishFrameFunc = (IRemoteTrack _track, RemoteTrackPublication _publication, RemoteParticipant _participant) =>
+                LiveKit.Room.SubscribeDelegate _onTrackSubscribed = (IRemoteTrack _track, RemoteTrackPublication _publication, RemoteParticipant _participant) =>
                 {
                     if (_track is RemoteVideoTrack _videoTrack) // video
                     {
                         var _remoteUser = _remoteUsers.FirstOrDefault(_remoteUser => string.Equals(_remoteUser.Id, _participant.Identity));
                         if (_remoteUser == null && _participant is not null)
                         {
-                            var _remoteParticipant = _participant;
                             var _value = string.Empty;
-                            if (_remoteParticipant.Attributes.TryGetValue("deviceModel", out _value) == true)
+                            if (_participant.Attributes.TryGetValue("deviceModel", out _value) == true)
                             {
                                 if (string.Equals(_value, "windows", StringComparison.OrdinalIgnoreCase) == false)
                                 {
                                     _remoteUser = new RemoteUser(this);
-                                    _remoteUser.SetParticipant(_remoteParticipant);
+                                    _remoteUser.SetParticipant(_participant);
                                     _remoteUsers.Add(_remoteUser);
                                     SortRemoteUsers();
                                     _onUserJoined.OnNext((_remoteUser, false));
@@ -296,9 +294,8 @@ namespace Telbenix.Client
                         if (_remoteUser == null && _participant is not null
                             && !(_participant.Attributes.TryGetValue("deviceModel", out var _value) && string.Equals(_value, "windows", StringComparison.OrdinalIgnoreCase)))
                         {
-                            var _remoteParticipant = _participant;
                             _remoteUser = new RemoteUser(this);
-                            _remoteUser.SetParticipant(_remoteParticipant);
+                            _remoteUser.SetParticipant(_participant);
                             _remoteUsers.Add(_remoteUser);
                             SortRemoteUsers();
                             _onUserJoined.OnNext((_remoteUser, false));
@@ -314,7 +311,7 @@ namespace Telbenix.Client
                     }
 
                 };
-                _room.TrackSubscribed += _publishFrameFunc;
+                _room.TrackSubscribed += _onTrackSubscribed;
 
                 _room.TrackUnsubscribed += (IRemoteTrack _track, RemoteTrackPublication _publication, RemoteParticipant _participant) =>
                 {
@@ -422,7 +419,7 @@ namespace Telbenix.Client
                 { "typ", "JWT" }
             };
 
-            var payloadValue = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var issuedAtValue = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var expireValue = expiration.HasValue
                 ? DateTimeOffset.UtcNow.Add(expiration.Value).ToUnixTimeSeconds()
                 : DateTimeOffset.UtcNow.Add(TimeSpan.FromHours(12)).ToUnixTimeSeconds();
@@ -433,8 +430,8 @@ namespace Telbenix.Client
                 { "sub", identity },
                 { "name", name },
                 { "attributes", attributes },
-                { "iat", payloadValue },
-                { "nbf", payloadValue }
+                { "iat", issuedAtValue },
+                { "nbf", issuedAtValue }
             };
 
             _payload.Add("video", new Dictionary<string, object>

@@ -225,7 +225,7 @@ namespace Telbenix.Client {
         }
 
         public void OnVideoTrackTextureReceived((ClientVRViewerLiveKitService.RemoteUser remoteUser, Texture2D texture) remoteUser_texture) {
-            if (!string.Equals(_userId, remoteUser_texture.Item1.Id)) {
+            if (!string.Equals(_userId, remoteUser_texture.remoteUser.Id)) {
                 return;
             }
 

@@ -31,7 +31,7 @@ namespace Telbenix.Client
         public void Show()
         {
             // The handler is set, not added, so repeated shows still run it once per selection.
-            users.OnSelectecd = (_selectedUserItem, _isSelected) =>
+            users.OnSelected = (_selectedUserItem, _isSelected) =>
             {
                 // Deselect events are ignored, so the enlarged view keeps the last selected user.
                 if (_isSelected)

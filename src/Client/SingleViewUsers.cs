@@ -12,7 +12,7 @@ namespace Telbenix.Client
 {
     /// <summary>
     /// User list of the single view, with one item per user Id, kept in order by the saved sorting
-    /// type. A single click on an item is reported through OnSelectecd; double clicks do nothing
+    /// type. A single click on an item is reported through OnSelected; double clicks do nothing
     /// here.
     /// </summary>
     public sealed class SingleViewUsers : SerializedMonoBehaviour
@@ -36,7 +36,7 @@ namespace Telbenix.Client
         /// Raised when a single click changes an item's selection, with the item and its new
         /// selected state. Clear does not remove the listeners.
         /// </summary>
-        public Action<MultiViewUserItem, bool> OnSelectecd;
+        public Action<MultiViewUserItem, bool> OnSelected;
 
         #endregion
 
@@ -84,9 +84,9 @@ namespace Telbenix.Client
         {
             var userItem = Instantiate(_userItemPrefab.gameObject, _userScrollRect.content).GetComponent<MultiViewUserItem>();
             _objectResolver.Inject(userItem);
-            // The lambda reads OnSelectecd at invoke time, so listeners added after the item was
+            // The lambda reads OnSelected at invoke time, so listeners added after the item was
             // created still hear its clicks.
-            userItem.OnSelectionChanged += (_userItem, _isSelected) => OnSelectecd?.Invoke(_userItem, _isSelected);
+            userItem.OnSelectionChanged += (_userItem, _isSelected) => OnSelected?.Invoke(_userItem, _isSelected);
             userItem.gameObject.SetActive(true);
 
             _userItems.Add(userItem);

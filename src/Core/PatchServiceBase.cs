@@ -53,16 +53,16 @@ namespace Telbenix.Core
                 using var linkedCTS = CancellationTokenSource.CreateLinkedTokenSource(_runCTS.Token, cancellationToken);
 
                 // 카탈로그 업데이트 확인 (리모트 카탈로그 서버가 셋팅 안된 경우 에러 발생함)
-                var removeCatalogPaths = await Addressables.CheckForCatalogUpdates(autoReleaseHandle: true).ToUniTask(cancellationToken: linkedCTS.Token);
+                var catalogsToUpdate = await Addressables.CheckForCatalogUpdates(autoReleaseHandle: true).ToUniTask(cancellationToken: linkedCTS.Token);
                 // An empty list means there is no catalog update, so nothing is downloaded and the
                 // callbacks are never invoked.
-                if (removeCatalogPaths.Count == 0)
+                if (catalogsToUpdate.Count == 0)
                 {
                     return;
                 }
 
                 // 카탈로그 업데이트
-                var updateCatalogs = await Addressables.UpdateCatalogs(true, removeCatalogPaths, autoReleaseHandle: true).ToUniTask(cancellationToken: linkedCTS.Token);
+                var updateCatalogs = await Addressables.UpdateCatalogs(true, catalogsToUpdate, autoReleaseHandle: true).ToUniTask(cancellationToken: linkedCTS.Token);
 
                 // 다운로드 용량 획득 (the updated catalogs' keys locate the bundles; a locator itself is no key)
                 var updateKeys = updateCatalogs.SelectMany(locator => locator.Keys).ToList();

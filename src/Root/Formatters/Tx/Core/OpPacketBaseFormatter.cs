@@ -37,8 +37,7 @@ namespace Telbenix.Root.Formatters.Tx.Core
             // The whole value is skipped and a new default instance is returned, so any content in
             // the payload is ignored.
             reader.Skip();
-            var ____result = new global::Telbenix.Core.OpPacketBase();
-            return ____result;
+            return new global::Telbenix.Core.OpPacketBase();
         }
     }
 
