@@ -78,7 +78,7 @@ namespace Telbenix.Client
                 if (request.result is UnityWebRequest.Result.Success)
                 {
                     var response = JsonConvert.DeserializeObject<Response_GetAppAccessInfo>(request.downloadHandler.text);
-                    if (response.return_code != 200)
+                    if (response.return_code != (int)Response_GetAppAccessInfo.ResultCode.SUCCESS)
                     {
                         Debug.LogWarning("failed to get app access info\n" +
                                          "[class code : " + classCode + "]" +
@@ -86,7 +86,7 @@ namespace Telbenix.Client
                                          "[return message : " + response.return_message + "]");
                         return null;
                     }
-                    if(response.data.result_code != 1)
+                    if(response.data.result_code != (int)Response_GetAppAccessInfo.Data.ResultCode.SUCCESS)
                     {
                         Debug.LogWarning("failed to get app access info\n" +
                                          "[class code : " + classCode + "]" +

@@ -86,7 +86,7 @@ namespace Telbenix.Client
                         var response_data = JsonConvert.DeserializeObject<Response_GetAppAccessInfo>(request.downloadHandler.text);
                         
                         // check return code
-                        if (response_data.return_code != 200)
+                        if (response_data.return_code != (int)Response_GetAppAccessInfo.ResultCode.SUCCESS)
                         {
                             Debug.LogWarning(
                                 $"failed to get app access info\n" +
@@ -97,7 +97,7 @@ namespace Telbenix.Client
                         }
 
                         // check result code
-                        if (response_data.data.result_code != 1)
+                        if (response_data.data.result_code != (int)Response_GetAppAccessInfo.Data.ResultCode.SUCCESS)
                         {
                             Debug.LogWarning(
                                 $"failed to get app access info\n" +

@@ -106,7 +106,7 @@ namespace Telbenix.Client
 
                         // Two layers of status: the envelope return_code must be 200, then the
                         // inner data result_code must be 1. Either mismatch yields null.
-                        if (responseObject.return_code != 200)
+                        if (responseObject.return_code != (int)Response_GetAppAccessInfo.ResultCode.SUCCESS)
                         {
                             UnityEngine.Debug.LogWarning($"failed to get app access info\n" +
                                                             $"[class code : {classCode}]" +
@@ -115,7 +115,7 @@ namespace Telbenix.Client
                             return null;
                         }
 
-                        if (responseObject.data.result_code != 1)
+                        if (responseObject.data.result_code != (int)Response_GetAppAccessInfo.Data.ResultCode.SUCCESS)
                         {
                             UnityEngine.Debug.LogWarning($"failed to get app access info\n" +
                                                             $"[class code : {classCode}]" +

@@ -117,8 +117,8 @@ namespace Telbenix.Core
                 };
                 // Only SHOW states are awaited. IDLE is started without being collected, so a
                 // looping idle cannot keep the wait from finishing.
-                this.PlayDirection("SHOW", false, states);
-                this.PlayDirection("IDLE", false);
+                this.PlayDirection(ViewDefine.SHOW_ACTION_NAME, false, states);
+                this.PlayDirection(ViewDefine.IDLE_ACTION_NAME, false);
 
                 // Null states come from children that have no clip for the action. They count as
                 // finished so a missing clip cannot stall the wait.
@@ -131,8 +131,8 @@ namespace Telbenix.Core
                 this.RootCanvasGroup.alpha = 1f;
                 this.RootCanvasGroup.gameObject.SetActive(true);
                     
-                this.PlayDirection("SHOW", false);
-                this.PlayDirection("IDLE", false);
+                this.PlayDirection(ViewDefine.SHOW_ACTION_NAME, false);
+                this.PlayDirection(ViewDefine.IDLE_ACTION_NAME, false);
             }
             
             this._currentVisualStatus.Value = VisualStatus.SHOWN;
@@ -149,16 +149,16 @@ namespace Telbenix.Core
                 var state = this.CurrentAnimancer.Play(this._showTransition, 0f, FadeMode.FixedSpeed);
                 state.NormalizedTime = 1f;
                     
-                this.PlayDirection("SHOW", true);
-                this.PlayDirection("IDLE", true);
+                this.PlayDirection(ViewDefine.SHOW_ACTION_NAME, true);
+                this.PlayDirection(ViewDefine.IDLE_ACTION_NAME, true);
             }
             else
             {
                 this.RootCanvasGroup.alpha = 1f;
                 this.RootCanvasGroup.gameObject.SetActive(true);
 
-                this.PlayDirection("SHOW", true);
-                this.PlayDirection("IDLE", true);
+                this.PlayDirection(ViewDefine.SHOW_ACTION_NAME, true);
+                this.PlayDirection(ViewDefine.IDLE_ACTION_NAME, true);
             }
             
             this._currentVisualStatus.Value = VisualStatus.SHOWN;
@@ -176,7 +176,7 @@ namespace Telbenix.Core
                 {
                     this.CurrentAnimancer.Play(this._hideTransition),
                 };
-                this.PlayDirection("HIDE", false, states);
+                this.PlayDirection(ViewDefine.HIDE_ACTION_NAME, false, states);
                 
                 // On cancellation, WaitUntil throws, so the status stays HIDING and never reaches
                 // HIDDEN.
@@ -187,7 +187,7 @@ namespace Telbenix.Core
                 // With no hide clip, the alpha is cleared and the root is deactivated at once.
                 this.RootCanvasGroup.alpha = 0f;
                 this.RootCanvasGroup.gameObject.SetActive(false);
-                this.PlayDirection("HIDE", false);
+                this.PlayDirection(ViewDefine.HIDE_ACTION_NAME, false);
             }
             
             this._currentVisualStatus.Value = VisualStatus.HIDDEN;
@@ -202,14 +202,14 @@ namespace Telbenix.Core
                 var state = this.CurrentAnimancer.Play(this._hideTransition, 0f, FadeMode.FixedSpeed);
                 state.NormalizedTime = 1f;
                 
-                this.PlayDirection("HIDE", true);
+                this.PlayDirection(ViewDefine.HIDE_ACTION_NAME, true);
             }
             else
             {
                 this.RootCanvasGroup.alpha = 0f;
                 this.RootCanvasGroup.gameObject.SetActive(false);
                 
-                this.PlayDirection("HIDE", true);
+                this.PlayDirection(ViewDefine.HIDE_ACTION_NAME, true);
             }
             
             this._currentVisualStatus.Value = VisualStatus.HIDDEN;
